@@ -1,0 +1,235 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace GALLEVIK
+{
+    public class CursorLuzTestes
+    {
+        private static readonly string ini = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GALLEVIK", "CursorLuz.ini");
+        private static readonly Color amarelo120 = Color.FromArgb(120, 108, 0);   // amarelo a 120, sobre preto
+
+        private static void Perto(Color esperada, Color vista)
+        {
+            Assert.True(Math.Abs(esperada.R - vista.R) < 16 && Math.Abs(esperada.G - vista.G) < 16 &&
+                        Math.Abs(esperada.B - vista.B) < 16, "esperada " + esperada + ", vista " + vista);
+        }
+
+        // Aperta ou solta um botao do mouse de verdade no display (xdotool mousedown 1, mouseup 3...).
+        private static void Botao(string acao)
+        {
+            Process.Start(new ProcessStartInfo("xdotool", acao) { UseShellExecute = false }).WaitForExit();
+        }
+
+        private static void Apontar(int x, int y)
+        {
+            Cursor.Position = new Point(x, y);
+            Apoio.Esperar(250);
+        }
+
+        [Fact]
+        public void MainDimensionaAJanelaMontaABandejaELigaOTimerESairFecha()
+        {
+            CursorLuz f;
+            Thread t = Apoio.RodarMain(out f);
+            f.Invoke((Action)(() =>
+            {
+                try
+                {
+                    Assert.Equal(new Size(275, 275), f.Size);
+                    Assert.True(Apoio.Bandeja(f).Visible);
+                    Assert.Equal(new Size(32, 32), Apoio.Bandeja(f).Icon.Size);
+                    Assert.True(Apoio.Campo<System.Windows.Forms.Timer>(f, "timer").Enabled);
+                    Assert.True(Apoio.Item(f, "Medio").Checked);
+                    Assert.True(Apoio.Item(f, "Amarelo").Checked);
+                }
+                finally { Apoio.Item(f, "Sair").PerformClick(); }
+            }));
+            Assert.True(t.Join(10000));
+            Assert.True(f.IsDisposed);
+            Assert.False(Apoio.Bandeja(f).Visible);
+            string saida = Apoio.Saida();
+            Assert.Matches(@"RegisterHotKey 1 \(janela 0x\w+\): mod 0x4003 tecla L", saida);
+            Assert.Matches(@"UnregisterHotKey 1 \(janela 0x\w+\): tecla L", saida);
+        }
+
+        [Fact]
+        public void HaloSegueOPonteiroCentrado()
+        {
+            Apoio.Rodar<CursorLuz>(f =>
+            {
+                Apontar(300, 300);
+                Assert.Equal(new Point(300 - 137, 300 - 137), f.Location);
+                Perto(amarelo120, Apoio.Tela(300, 300));
+
+                Apontar(600, 450);
+                Assert.Equal(new Point(600 - 137, 450 - 137), f.Location);
+                Perto(amarelo120, Apoio.Tela(600, 450));
+                Assert.NotEqual(Apoio.Tela(600, 450), Apoio.Tela(300, 300));
+            });
+        }
+
+        [Fact]
+        public void CliquesDaoOndaVermelhaOuAzulSoComMostrarCliques()
+        {
+            Apoio.Rodar<CursorLuz>(f =>
+            {
+                List<Ripple> ondas = Apoio.Campo<List<Ripple>>(f, "ripples");
+                Apontar(400, 400);
+
+                Botao("mousedown 1");
+                Apoio.Esperar(80);
+                Color centro = Apoio.Tela(400, 400);
+                Assert.Equal(Color.FromArgb(255, 60, 60), ondas[0].Cor);
+                Botao("mouseup 1");
+                Perto(Color.FromArgb(178, 87, 26), centro);   // vermelho a 110 sobre o amarelo
+                Apoio.Esperar(600);
+
+                Botao("mousedown 3");
+                Apoio.Esperar(80);
+                centro = Apoio.Tela(400, 400);
+                Assert.Equal(Color.FromArgb(40, 140, 255), ondas[0].Cor);
+                Botao("mouseup 3");
+                Perto(Color.FromArgb(86, 122, 110), centro);  // azul a 110 sobre o amarelo
+                Apoio.Esperar(600);
+
+                Apoio.Item(f, "Mostrar cliques").PerformClick();
+                Assert.False(Apoio.Item(f, "Mostrar cliques").Checked);
+                Assert.Contains("cliques=0", File.ReadAllText(ini));
+                Botao("mousedown 1");
+                Apoio.Esperar(80);
+                centro = Apoio.Tela(400, 400);
+                Botao("mouseup 1");
+                Assert.Empty(ondas);
+                Perto(amarelo120, centro);
+            });
+        }
+
+        [Fact]
+        public void LigadoDuploCliqueEAtalhoEscondemEMostramOHalo()
+        {
+            Apoio.Rodar<CursorLuz>(f =>
+            {
+                Apontar(400, 400);
+                Apoio.Item(f, "Ligado").PerformClick();
+                Apoio.Esperar(100);
+                Assert.False(f.Visible);
+                Assert.NotEqual(amarelo120, Apoio.Tela(400, 400));
+                Assert.False(Apoio.Item(f, "Ligado").Checked);
+                Assert.Equal("GALLEVIK Cursor Luz - desligado (Ctrl+Alt+L)", Apoio.Bandeja(f).Text);
+
+                Apoio.DuploClique(f);
+                Apoio.Esperar(100);
+                Assert.True(f.Visible);
+                Perto(amarelo120, Apoio.Tela(400, 400));
+                Assert.Equal("GALLEVIK Cursor Luz - ligado (Ctrl+Alt+L)", Apoio.Bandeja(f).Text);
+
+                Apoio.Atalho(f);
+                Assert.False(f.Visible);
+                Assert.False(Apoio.Item(f, "Ligado").Checked);
+            });
+        }
+
+        [Fact]
+        public void CorDaLuzVaiParaODesenho()
+        {
+            Apoio.Rodar<CursorLuz>(f =>
+            {
+                Apontar(400, 400);
+                Apoio.Item(f, "Ciano").PerformClick();
+                Apoio.Esperar(100);
+                Perto(Color.FromArgb(0, 108, 120), Apoio.Tela(400, 400));
+                Assert.True(Apoio.Item(f, "Ciano").Checked);
+                Assert.False(Apoio.Item(f, "Amarelo").Checked);
+                Assert.Contains("cor=" + Color.FromArgb(0, 230, 255).ToArgb(), File.ReadAllText(ini));
+            });
+        }
+
+        [Fact]
+        public void TamanhoAumentaOAnelEAJanela()
+        {
+            Apoio.Rodar<CursorLuz>(f =>
+            {
+                Apontar(400, 400);
+                Assert.True(Apoio.Tela(464, 400).R < 40);
+                Apoio.Item(f, "Gigante").PerformClick();
+                Apoio.Esperar(100);
+                Assert.Equal(new Size(500, 500), f.Size);
+                Assert.Equal(new Point(150, 150), f.Location);
+                Assert.True(Apoio.Tela(464, 400).R > 100, "anel em raio 64? " + Apoio.Tela(464, 400));
+                Assert.True(Apoio.Item(f, "Gigante").Checked);
+                Assert.False(Apoio.Item(f, "Medio").Checked);
+                Assert.Contains("raio=64", File.ReadAllText(ini));
+            });
+        }
+
+        [Fact]
+        public void IntensidadeVaiParaODesenho()
+        {
+            Apoio.Rodar<CursorLuz>(f =>
+            {
+                Apontar(400, 400);
+                Apoio.Item(f, "Forte").PerformClick();
+                Apoio.Esperar(100);
+                Perto(Color.FromArgb(170, 153, 0), Apoio.Tela(400, 400));
+                Assert.True(Apoio.Item(f, "Forte").Checked);
+                Assert.False(Apoio.Item(f, "Normal").Checked);
+                Assert.Contains("opacidade=170", File.ReadAllText(ini));
+            });
+        }
+
+        [Fact]
+        public void IniciarComOWindowsGravaEApagaORun()
+        {
+            Apoio.Rodar<CursorLuz>(f => Apoio.IniciarComOWindows(f, "GALLEVIK Cursor Luz"));
+        }
+
+        [Fact]
+        public void EscolhasSobrevivemAoReinicioMenosOLigado()
+        {
+            Apoio.Rodar<CursorLuz>(f =>
+            {
+                Apoio.Item(f, "Rosa").PerformClick();
+                Apoio.Item(f, "Enorme").PerformClick();
+                Apoio.Item(f, "Suave").PerformClick();
+                Apoio.Item(f, "Mostrar cliques").PerformClick();
+                Apoio.Item(f, "Ligado").PerformClick();
+                Apoio.Item(f, "Sair").PerformClick();
+
+                CursorLuz outro = Apoio.Abrir<CursorLuz>();
+                try
+                {
+                    Assert.True(Apoio.Item(outro, "Rosa").Checked);
+                    Assert.True(Apoio.Item(outro, "Enorme").Checked);
+                    Assert.Equal(new Size(695, 695), outro.Size);
+                    Assert.True(Apoio.Item(outro, "Suave").Checked);
+                    Assert.False(Apoio.Item(outro, "Mostrar cliques").Checked);
+                    Assert.True(Apoio.Item(outro, "Ligado").Checked);
+                }
+                finally { Apoio.Item(outro, "Sair").PerformClick(); }
+            });
+        }
+
+        [Fact]
+        public void ConfigPulaLinhasInvalidas()
+        {
+            Apoio.Rodar<CursorLuz>(() =>
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(ini));
+                File.WriteAllLines(ini, new[] { "raio", "raio=grande", "raio=1=2", "brilho=3", " raio = 48 ", "cliques=0" });
+            }, f =>
+            {
+                Assert.Equal(new Size(380, 380), f.Size);
+                Assert.True(Apoio.Item(f, "Grande").Checked);
+                Assert.True(Apoio.Item(f, "Normal").Checked);
+                Assert.False(Apoio.Item(f, "Mostrar cliques").Checked);
+            });
+        }
+    }
+}
