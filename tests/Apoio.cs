@@ -175,11 +175,11 @@ namespace GALLEVIK
                 return k == null ? null : k.GetValue(nome);
         }
 
-        /// <summary>Deixa o form rodar (timer, eventos do X) por um tempo.</summary>
-        public static void Esperar(int ms)
+        /// <summary>Deixa o form rodar (timer, eventos do X) ate a condicao valer, por 3 s no maximo.</summary>
+        public static void Esperar(Func<bool> pronto)
         {
-            DateTime fim = DateTime.Now.AddMilliseconds(ms);
-            while (DateTime.Now < fim) { Application.DoEvents(); Thread.Sleep(5); }
+            DateTime fim = DateTime.Now.AddSeconds(3);
+            while (!pronto() && DateTime.Now < fim) { Application.DoEvents(); Thread.Sleep(5); }
         }
 
         /// <summary>A cor que esta na tela neste ponto.</summary>

@@ -13,12 +13,23 @@ namespace GALLEVIK
     {
         private static readonly string ini = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GALLEVIK", "CursorLuz.ini");
-        private static readonly Color amarelo120 = Color.FromArgb(120, 108, 0);   // amarelo a 120, sobre preto
+        // O centro do halo, pre-multiplicado sobre o preto do Xvfb: amarelo a 120, e com o botao
+        // apertado o vermelho ou o azul a 110 por cima.
+        private static readonly Color amarelo = Color.FromArgb(120, 108, 0);
+        private static readonly Color vermelho = Color.FromArgb(178, 87, 26), azul = Color.FromArgb(86, 122, 110);
 
-        private static void Perto(Color esperada, Color vista)
+        private static bool Parecida(Color esperada, Color vista)
         {
-            Assert.True(Math.Abs(esperada.R - vista.R) < 16 && Math.Abs(esperada.G - vista.G) < 16 &&
-                        Math.Abs(esperada.B - vista.B) < 16, "esperada " + esperada + ", vista " + vista);
+            return Math.Abs(esperada.R - vista.R) < 16 && Math.Abs(esperada.G - vista.G) < 16 &&
+                   Math.Abs(esperada.B - vista.B) < 16;
+        }
+
+        /// <summary>Espera a cor chegar a tela no centro do halo (400, 400), e confere.</summary>
+        private static void Centro(Color esperada)
+        {
+            Color vista = Color.Empty;
+            Apoio.Esperar(() => Parecida(esperada, vista = Apoio.Tela(400, 400)));
+            Assert.True(Parecida(esperada, vista), "esperada " + esperada + ", vista " + vista);
         }
 
         // Aperta ou solta um botao do mouse de verdade no display (xdotool mousedown 1, mouseup 3...).
@@ -27,10 +38,10 @@ namespace GALLEVIK
             Process.Start(new ProcessStartInfo("xdotool", acao) { UseShellExecute = false }).WaitForExit();
         }
 
-        private static void Apontar(int x, int y)
+        private static void Apontar(Form f, int x, int y)
         {
             Cursor.Position = new Point(x, y);
-            Apoio.Esperar(250);
+            Apoio.Esperar(() => f.Location == new Point(x - f.Width / 2, y - f.Height / 2));
         }
 
         [Fact]
@@ -64,14 +75,12 @@ namespace GALLEVIK
         {
             Apoio.Rodar<CursorLuz>(f =>
             {
-                Apontar(300, 300);
+                Apontar(f, 300, 300);
                 Assert.Equal(new Point(300 - 137, 300 - 137), f.Location);
-                Perto(amarelo120, Apoio.Tela(300, 300));
-
-                Apontar(600, 450);
-                Assert.Equal(new Point(600 - 137, 450 - 137), f.Location);
-                Perto(amarelo120, Apoio.Tela(600, 450));
-                Assert.NotEqual(Apoio.Tela(600, 450), Apoio.Tela(300, 300));
+                Apontar(f, 400, 400);
+                Assert.Equal(new Point(400 - 137, 400 - 137), f.Location);
+                Centro(amarelo);
+                Assert.False(Parecida(amarelo, Apoio.Tela(300, 300)));
             });
         }
 
@@ -81,33 +90,30 @@ namespace GALLEVIK
             Apoio.Rodar<CursorLuz>(f =>
             {
                 List<Ripple> ondas = Apoio.Campo<List<Ripple>>(f, "ripples");
-                Apontar(400, 400);
+                Apontar(f, 400, 400);
 
                 Botao("mousedown 1");
-                Apoio.Esperar(80);
-                Color centro = Apoio.Tela(400, 400);
-                Assert.Equal(Color.FromArgb(255, 60, 60), ondas[0].Cor);
-                Botao("mouseup 1");
-                Perto(Color.FromArgb(178, 87, 26), centro);   // vermelho a 110 sobre o amarelo
-                Apoio.Esperar(600);
+                try { Centro(vermelho); Assert.Equal(Color.FromArgb(255, 60, 60), ondas[0].Cor); }
+                finally { Botao("mouseup 1"); }
+                Apoio.Esperar(() => ondas.Count == 0);
 
                 Botao("mousedown 3");
-                Apoio.Esperar(80);
-                centro = Apoio.Tela(400, 400);
-                Assert.Equal(Color.FromArgb(40, 140, 255), ondas[0].Cor);
-                Botao("mouseup 3");
-                Perto(Color.FromArgb(86, 122, 110), centro);  // azul a 110 sobre o amarelo
-                Apoio.Esperar(600);
+                try { Centro(azul); Assert.Equal(Color.FromArgb(40, 140, 255), ondas[0].Cor); }
+                finally { Botao("mouseup 3"); }
+                Apoio.Esperar(() => ondas.Count == 0);
 
                 Apoio.Item(f, "Mostrar cliques").PerformClick();
                 Assert.False(Apoio.Item(f, "Mostrar cliques").Checked);
                 Assert.Contains("cliques=0", File.ReadAllText(ini));
                 Botao("mousedown 1");
-                Apoio.Esperar(80);
-                centro = Apoio.Tela(400, 400);
-                Botao("mouseup 1");
-                Assert.Empty(ondas);
-                Perto(amarelo120, centro);
+                try
+                {
+                    DateTime depois = DateTime.Now.AddMilliseconds(200);
+                    Apoio.Esperar(() => DateTime.Now > depois);
+                    Centro(amarelo);
+                    Assert.Empty(ondas);
+                }
+                finally { Botao("mouseup 1"); }
             });
         }
 
@@ -116,18 +122,17 @@ namespace GALLEVIK
         {
             Apoio.Rodar<CursorLuz>(f =>
             {
-                Apontar(400, 400);
+                Apontar(f, 400, 400);
                 Apoio.Item(f, "Ligado").PerformClick();
-                Apoio.Esperar(100);
                 Assert.False(f.Visible);
-                Assert.NotEqual(amarelo120, Apoio.Tela(400, 400));
+                Apoio.Esperar(() => !Parecida(amarelo, Apoio.Tela(400, 400)));
+                Assert.False(Parecida(amarelo, Apoio.Tela(400, 400)));
                 Assert.False(Apoio.Item(f, "Ligado").Checked);
                 Assert.Equal("GALLEVIK Cursor Luz - desligado (Ctrl+Alt+L)", Apoio.Bandeja(f).Text);
 
                 Apoio.DuploClique(f);
-                Apoio.Esperar(100);
                 Assert.True(f.Visible);
-                Perto(amarelo120, Apoio.Tela(400, 400));
+                Centro(amarelo);
                 Assert.Equal("GALLEVIK Cursor Luz - ligado (Ctrl+Alt+L)", Apoio.Bandeja(f).Text);
 
                 Apoio.Atalho(f);
@@ -141,10 +146,9 @@ namespace GALLEVIK
         {
             Apoio.Rodar<CursorLuz>(f =>
             {
-                Apontar(400, 400);
+                Apontar(f, 400, 400);
                 Apoio.Item(f, "Ciano").PerformClick();
-                Apoio.Esperar(100);
-                Perto(Color.FromArgb(0, 108, 120), Apoio.Tela(400, 400));
+                Centro(Color.FromArgb(0, 108, 120));
                 Assert.True(Apoio.Item(f, "Ciano").Checked);
                 Assert.False(Apoio.Item(f, "Amarelo").Checked);
                 Assert.Contains("cor=" + Color.FromArgb(0, 230, 255).ToArgb(), File.ReadAllText(ini));
@@ -156,12 +160,13 @@ namespace GALLEVIK
         {
             Apoio.Rodar<CursorLuz>(f =>
             {
-                Apontar(400, 400);
-                Assert.True(Apoio.Tela(464, 400).R < 40);
+                Apontar(f, 400, 400);
                 Apoio.Item(f, "Gigante").PerformClick();
-                Apoio.Esperar(100);
                 Assert.Equal(new Size(500, 500), f.Size);
+                Apontar(f, 400, 400);
                 Assert.Equal(new Point(150, 150), f.Location);
+                // O anel agora passa a 64 px do centro.
+                Apoio.Esperar(() => Apoio.Tela(464, 400).R > 100);
                 Assert.True(Apoio.Tela(464, 400).R > 100, "anel em raio 64? " + Apoio.Tela(464, 400));
                 Assert.True(Apoio.Item(f, "Gigante").Checked);
                 Assert.False(Apoio.Item(f, "Medio").Checked);
@@ -174,10 +179,9 @@ namespace GALLEVIK
         {
             Apoio.Rodar<CursorLuz>(f =>
             {
-                Apontar(400, 400);
+                Apontar(f, 400, 400);
                 Apoio.Item(f, "Forte").PerformClick();
-                Apoio.Esperar(100);
-                Perto(Color.FromArgb(170, 153, 0), Apoio.Tela(400, 400));
+                Centro(Color.FromArgb(170, 153, 0));
                 Assert.True(Apoio.Item(f, "Forte").Checked);
                 Assert.False(Apoio.Item(f, "Normal").Checked);
                 Assert.Contains("opacidade=170", File.ReadAllText(ini));
