@@ -7,6 +7,7 @@
  */
 #include <X11/Xlib.h>
 #include <X11/Xutil.h>
+#include <X11/extensions/shape.h>
 #include <dlfcn.h>
 #include <errno.h>
 #include <stdint.h>
@@ -65,10 +66,34 @@ short GetAsyncKeyState(int vk)
     return 0;
 }
 
+/* Move pela propria Mono (Control.Location), como o Windows avisa o programa da janela movida.
+   Movida por fora, a Mono a toma por arrastada pelo usuario (WM_SYSCOMMAND SC_MOVE) e fecha o menu
+   da bandeja que estiver aberto. Fora da Mono, move a janela de topo no X. */
+static void Mover(Window w, int x, int y)
+{
+    static void *(*invocar)(void *, void *, void **, void **);
+    static void *doHandle, *posicao;
+    intptr_t h = (intptr_t)w;
+    int ponto[2] = { x, y };
+    void *arg = &h, *controle = NULL;
+    if (!invocar && (invocar = dlsym(RTLD_DEFAULT, "mono_runtime_invoke")))
+    {
+        void *(*imagem)(const char *) = dlsym(RTLD_DEFAULT, "mono_image_loaded");
+        void *(*classe)(void *, const char *, const char *) = dlsym(RTLD_DEFAULT, "mono_class_from_name");
+        void *(*metodo)(void *, const char *, int) = dlsym(RTLD_DEFAULT, "mono_class_get_method_from_name");
+        void *c = classe(imagem("System.Windows.Forms"), "System.Windows.Forms", "Control");
+        doHandle = metodo(c, "FromHandle", 1);
+        posicao = metodo(c, "set_Location", 1);
+    }
+    if (invocar) controle = invocar(doHandle, NULL, &arg, NULL);
+    if (controle) { arg = ponto; invocar(posicao, controle, &arg, NULL); }
+    else XMoveWindow(tela, Topo(w), x, y);
+}
+
 int SetWindowPos(void *hwnd, void *depois, int x, int y, int cx, int cy, unsigned flags)
 {
     if (!Tela()) return 0;
-    XMoveWindow(tela, Topo((Window)hwnd), x, y);
+    Mover((Window)hwnd, x, y);
     XFlush(tela);
     return 1;
 }
@@ -141,6 +166,8 @@ int UpdateLayeredWindow(void *hwnd, void *dcDestino, POINT *destino, SIZE *tam, 
         camada = XCreateSimpleWindow(tela, w, 0, 0, d.Width, d.Height, 0, 0, 0);
         XMapWindow(tela, camada);
         XSaveContext(tela, w, camadas, (XPointer)camada);
+        /* WS_EX_TRANSPARENT: os cliques passam pela janela para o que esta embaixo. */
+        XShapeCombineRectangles(tela, Topo(w), ShapeInput, 0, 0, NULL, 0, ShapeSet, Unsorted);
     }
     img = XCreateImage(tela, DefaultVisual(tela, tl), DefaultDepth(tela, tl), ZPixmap, 0, d.Scan0,
                        d.Width, d.Height, 32, d.Stride);
@@ -150,7 +177,7 @@ int UpdateLayeredWindow(void *hwnd, void *dcDestino, POINT *destino, SIZE *tam, 
     XSetWindowBackgroundPixmap(tela, camada, fundo);
     XFreePixmap(tela, fundo);
     XClearWindow(tela, camada);
-    XMoveWindow(tela, Topo(w), destino->x, destino->y);
+    Mover(w, destino->x, destino->y);
     XFlush(tela);
     img->data = NULL;
     XDestroyImage(img);

@@ -77,7 +77,12 @@ namespace GALLEVIK
             {
                 Apontar(f, 300, 300);
                 Assert.Equal(new Point(300 - 137, 300 - 137), f.Location);
+                // O menu da bandeja aberto continua aberto enquanto o halo segue o ponteiro.
+                ContextMenuStrip menu = Apoio.Bandeja(f).ContextMenuStrip;
+                menu.Show(600, 100);
                 Apontar(f, 400, 400);
+                Assert.True(menu.Visible);
+                menu.Close();
                 Assert.Equal(new Point(400 - 137, 400 - 137), f.Location);
                 Centro(amarelo);
                 Assert.False(Parecida(amarelo, Apoio.Tela(300, 300)));
