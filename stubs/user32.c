@@ -41,27 +41,26 @@ static Window Topo(Window w)
     return w;
 }
 
-static unsigned Botoes(void)
+/* O ponteiro na janela raiz: devolve os botoes apertados e poe a posicao em p. */
+static unsigned Ponteiro(POINT *p)
 {
     Window r, f;
-    int rx = 0, ry = 0, x, y;
+    int x, y;
     unsigned m = 0;
-    if (Tela()) XQueryPointer(tela, DefaultRootWindow(tela), &r, &f, &rx, &ry, &x, &y, &m);
+    if (Tela()) XQueryPointer(tela, DefaultRootWindow(tela), &r, &f, &p->x, &p->y, &x, &y, &m);
     return m;
 }
 
 int GetCursorPos(POINT *p)
 {
-    Window r, f;
-    int x, y;
-    unsigned m;
-    if (!Tela()) return 0;
-    return XQueryPointer(tela, DefaultRootWindow(tela), &r, &f, &p->x, &p->y, &x, &y, &m);
+    Ponteiro(p);
+    return tela != NULL;
 }
 
 short GetAsyncKeyState(int vk)
 {
-    unsigned m = Botoes();
+    POINT p;
+    unsigned m = Ponteiro(&p);
     if ((vk == 1 && (m & Button1Mask)) || (vk == 2 && (m & Button3Mask))) return (short)0x8000;
     return 0;
 }
@@ -252,16 +251,14 @@ void *LoadCursorFromFile(const uint16_t *nome)
 int SetSystemCursor(void *h, unsigned id)
 {
     CURSOR **p = &feitos;
-    int i, livre = -1;
+    int i;
     while (*p && *p != h) p = &(*p)->prox;
     if (!*p) { errno = 1402; return 0; }    /* ERROR_INVALID_CURSOR_HANDLE */
     *p = (*p)->prox;
-    for (i = 0; i < 8; i++)
-        if (sistema[i].cur && sistema[i].id == id) { free(sistema[i].cur); sistema[i].cur = NULL; }
-    for (i = 0; i < 8; i++)
-        if (!sistema[i].cur) livre = i;
-    sistema[livre].id = id;
-    sistema[livre].cur = h;
+    for (i = 0; i < 7 && sistema[i].cur && sistema[i].id != id; i++) ;
+    free(sistema[i].cur);                    /* o que este id tinha antes */
+    sistema[i].id = id;
+    sistema[i].cur = h;
     fprintf(stderr, "SetSystemCursor %u: %s %dx%d\n", id, ((CURSOR *)h)->caminho, ((CURSOR *)h)->cx, ((CURSOR *)h)->cy);
     return 1;
 }
