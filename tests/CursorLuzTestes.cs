@@ -147,7 +147,7 @@ namespace GALLEVIK
         }
 
         [Fact]
-        public void CorDaLuzVaiParaODesenho()
+        public void CorDaLuzEIntensidadeVaoParaODesenho()
         {
             Apoio.Rodar<CursorLuz>(f =>
             {
@@ -156,7 +156,13 @@ namespace GALLEVIK
                 Centro(Color.FromArgb(0, 108, 120));
                 Assert.True(Apoio.Item(f, "Ciano").Checked);
                 Assert.False(Apoio.Item(f, "Amarelo").Checked);
-                Assert.Contains("cor=" + Color.FromArgb(0, 230, 255).ToArgb(), File.ReadAllText(ini));
+
+                Apoio.Item(f, "Forte").PerformClick();
+                Centro(Color.FromArgb(0, 153, 170));
+                Assert.True(Apoio.Item(f, "Forte").Checked);
+                Assert.False(Apoio.Item(f, "Normal").Checked);
+                Assert.Contains("cor=" + Color.FromArgb(0, 230, 255).ToArgb() + "\nraio=34\nopacidade=170",
+                    File.ReadAllText(ini));
             });
         }
 
@@ -176,20 +182,6 @@ namespace GALLEVIK
                 Assert.True(Apoio.Item(f, "Gigante").Checked);
                 Assert.False(Apoio.Item(f, "Medio").Checked);
                 Assert.Contains("raio=64", File.ReadAllText(ini));
-            });
-        }
-
-        [Fact]
-        public void IntensidadeVaiParaODesenho()
-        {
-            Apoio.Rodar<CursorLuz>(f =>
-            {
-                Apontar(f, 400, 400);
-                Apoio.Item(f, "Forte").PerformClick();
-                Centro(Color.FromArgb(170, 153, 0));
-                Assert.True(Apoio.Item(f, "Forte").Checked);
-                Assert.False(Apoio.Item(f, "Normal").Checked);
-                Assert.Contains("opacidade=170", File.ReadAllText(ini));
             });
         }
 
