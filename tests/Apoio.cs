@@ -111,6 +111,7 @@ namespace GALLEVIK
             Limpar();
             Saida();
             Thread t = new Thread(() => typeof(T).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null));
+            t.IsBackground = true;   // um Main que nao sai nao prende o processo de teste
             t.SetApartmentState(ApartmentState.STA);
             t.Start();
             Match janela = Match.Empty;
