@@ -37,14 +37,14 @@ namespace GALLEVIK
             dup2(open(log, 0x641 /* O_WRONLY|O_CREAT|O_APPEND|O_TRUNC */, 420), 2);
         }
 
-        /// <summary>O que o substituto do Windows escreveu desde a ultima leitura (que so espia sem consumir).</summary>
+        /// <summary>O que o substituto do Windows escreveu desde a ultima leitura; sem consumir, so espia.</summary>
         public static string Saida(bool consumir = true)
         {
             using (FileStream fs = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 fs.Seek(lido, SeekOrigin.Begin);
                 string texto = new StreamReader(fs).ReadToEnd();
-                if (consumir) lido = fs.Length;
+                if (consumir) lido = fs.Position;
                 return texto;
             }
         }
