@@ -33,7 +33,7 @@ namespace GALLEVIK
         [DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern IntPtr LoadCursorFromFile(string name);
 
-        [DllImport("user32.dll")]
+        [DllImport("user32.dll", SetLastError = true)]
         private static extern bool SystemParametersInfo(uint action, uint param,
             IntPtr vparam, uint winIni);
 
@@ -142,11 +142,12 @@ namespace GALLEVIK
             ultimoErro = string.Empty;
             string arq = animado ? arqAnimado : arqParado;
             bool ok = TrocarCursor(arq, OCR_NORMAL);
+            string arqLink = ok ? arq : arqParado;
             if (!ok && animado) // Windows antigo: tenta o cursor parado
                 ok = TrocarCursor(arqParado, OCR_NORMAL);
-            // The link cursor is replaced only when the arrow succeeded, and its own failure does
-            // not change ok.
-            if (ok && tambemLink) TrocarCursor(animado ? arqAnimado : arqParado, OCR_HAND);
+            // The link cursor is replaced only when the arrow succeeded, with the file that worked
+            // for the arrow, and its own failure does not change ok.
+            if (ok && tambemLink) TrocarCursor(arqLink, OCR_HAND);
 
             // Caminho alternativo: registro + aviso as aplicacoes.
             if (!ok) ok = AplicarViaRegistro(arq);
