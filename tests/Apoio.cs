@@ -176,11 +176,13 @@ namespace GALLEVIK
                 return k == null ? null : k.GetValue(nome);
         }
 
-        /// <summary>Deixa o form rodar (timer, eventos do X) ate a condicao valer, por 3 s no maximo.</summary>
-        public static void Esperar(Func<bool> pronto)
+        /// <summary>Deixa o form rodar (timer, eventos do X) ate a condicao valer, por 3 s no maximo; diz se valeu.</summary>
+        public static bool Esperar(Func<bool> pronto)
         {
             DateTime fim = DateTime.Now.AddSeconds(3);
-            while (!pronto() && DateTime.Now < fim) { Application.DoEvents(); Thread.Sleep(5); }
+            bool valeu;
+            while (!(valeu = pronto()) && DateTime.Now < fim) { Application.DoEvents(); Thread.Sleep(5); }
+            return valeu;
         }
 
         /// <summary>A cor que esta na tela neste ponto.</summary>

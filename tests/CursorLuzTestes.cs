@@ -28,8 +28,8 @@ namespace GALLEVIK
         private static void Centro(Color esperada)
         {
             Color vista = Color.Empty;
-            Apoio.Esperar(() => Parecida(esperada, vista = Apoio.Tela(400, 400)));
-            Assert.True(Parecida(esperada, vista), "esperada " + esperada + ", vista " + vista);
+            Assert.True(Apoio.Esperar(() => Parecida(esperada, vista = Apoio.Tela(400, 400))),
+                "esperada " + esperada + ", vista " + vista);
         }
 
         // Aperta ou solta um botao do mouse de verdade no display (xdotool mousedown 1, mouseup 3...).
@@ -130,8 +130,7 @@ namespace GALLEVIK
                 Apontar(f, 400, 400);
                 Apoio.Item(f, "Ligado").PerformClick();
                 Assert.False(f.Visible);
-                Apoio.Esperar(() => !Parecida(amarelo, Apoio.Tela(400, 400)));
-                Assert.False(Parecida(amarelo, Apoio.Tela(400, 400)));
+                Assert.True(Apoio.Esperar(() => !Parecida(amarelo, Apoio.Tela(400, 400))));
                 Assert.False(Apoio.Item(f, "Ligado").Checked);
                 Assert.Equal("GALLEVIK Cursor Luz - desligado (Ctrl+Alt+L)", Apoio.Bandeja(f).Text);
 
@@ -177,8 +176,7 @@ namespace GALLEVIK
                 Apontar(f, 400, 400);
                 Assert.Equal(new Point(150, 150), f.Location);
                 // O anel agora passa a 64 px do centro.
-                Apoio.Esperar(() => Apoio.Tela(464, 400).R > 100);
-                Assert.True(Apoio.Tela(464, 400).R > 100, "anel em raio 64? " + Apoio.Tela(464, 400));
+                Assert.True(Apoio.Esperar(() => Apoio.Tela(464, 400).R > 100), "anel em raio 64? " + Apoio.Tela(464, 400));
                 Assert.True(Apoio.Item(f, "Gigante").Checked);
                 Assert.False(Apoio.Item(f, "Medio").Checked);
                 Assert.Contains("raio=64", File.ReadAllText(ini));
