@@ -68,7 +68,7 @@ namespace GALLEVIK
             MontarBandeja();
             // Se restou alteracao de uma execucao anterior (queda, suspensao),
             // volta o cursor original antes de aplicar de novo.
-            if (LerConfig("origArrow") != null) Restaurar();
+            if (LerConfigExtra("origArrow") != null) Restaurar();
             if (ligado) Aplicar();
         }
 
@@ -198,7 +198,7 @@ namespace GALLEVIK
                     // The presence of origArrow marks that the registry path is active. Originals
                     // are captured only on the first application, so a later application never
                     // records the boy cursor as the original.
-                    if (LerConfig("origArrow") == null)
+                    if (LerConfigExtra("origArrow") == null)
                     {
                         // Primeira aplicacao: guarda os valores atuais (mesmo
                         // vazios).
@@ -227,7 +227,7 @@ namespace GALLEVIK
         {
             // Se assumiu o cursor via registro, restaura os valores originais
             // (apagando so os valores que nao existiam antes) e avisa as aplicacoes.
-            string orig = LerConfig("origArrow");
+            string orig = LerConfigExtra("origArrow");
             if (orig != null)
             {
                 try
@@ -236,8 +236,8 @@ namespace GALLEVIK
                     {
                         k.SetValue("Arrow", orig);
                         // With no recorded original, Hand is set to an empty string.
-                        k.SetValue("Hand", LerConfig("origHand") ?? string.Empty);
-                        string bs = LerConfig("origBase");
+                        k.SetValue("Hand", LerConfigExtra("origHand") ?? string.Empty);
+                        string bs = LerConfigExtra("origBase");
                         int bsOrig;
                         // An empty origBase means CursorBaseSize did not exist before, so the
                         // value is deleted instead of written.
@@ -263,7 +263,7 @@ namespace GALLEVIK
             get { return Path.Combine(pasta, "CursorMenino_original.ini"); }
         }
 
-        private string LerConfig(string chave)
+        private string LerConfigExtra(string chave)
         {
             try
             {
@@ -283,7 +283,7 @@ namespace GALLEVIK
         private void GravarConfigExtra(string chave, string valor)
         {
             Directory.CreateDirectory(pasta);
-            // Keys are appended, not replaced, and LerConfig reads the first occurrence, so a
+            // Keys are appended, not replaced, and LerConfigExtra reads the first occurrence, so a
             // repeated key never overrides an earlier one.
             File.AppendAllText(ArqExtra, chave + "=" + valor + Environment.NewLine);
         }
