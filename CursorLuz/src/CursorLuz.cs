@@ -84,7 +84,7 @@ namespace GALLEVIK
 
         private const int DURACAO_MS = 550;
 
-        private int TAM = 260;
+        private int tamJanela = 260;
         private readonly Timer timer = new Timer();
         private readonly NotifyIcon tray = new NotifyIcon();
         private readonly List<Ripple> ripples = new List<Ripple>();
@@ -115,10 +115,10 @@ namespace GALLEVIK
             FormBorderStyle = FormBorderStyle.None;
             ShowInTaskbar = false;
             StartPosition = FormStartPosition.Manual;
-            Size = new Size(TAM, TAM);
+            Size = new Size(tamJanela, tamJanela);
             Text = "GALLEVIK Cursor Luz";
 
-            // Loading must come before AjustarJanela so TAM is sized from the saved raio.
+            // Loading must come before AjustarJanela so tamJanela is sized from the saved raio.
             CarregarConfig();
             AjustarJanela();
             MontarBandeja();
@@ -200,10 +200,10 @@ namespace GALLEVIK
 
             POINT p;
             GetCursorPos(out p);
-            // The window is centred on the cursor. With the cursor at (500,400) and TAM 260 it
+            // The window is centred on the cursor. With the cursor at (500,400) and tamJanela 260 it
             // goes to (370,270).
-            int x = p.X - TAM / 2;
-            int y = p.Y - TAM / 2;
+            int x = p.X - tamJanela / 2;
+            int y = p.Y - tamJanela / 2;
 
             if (precisaDesenhar)
             {
@@ -223,8 +223,8 @@ namespace GALLEVIK
         {
             // Examples: raio 34 gives 255+20 = 275. raio 24 gives 200, so the minimum of 260
             // applies. raio 120 gives 920.
-            TAM = Math.Max(260, (int)(raio * 7.5f) + 20);
-            Size = new Size(TAM, TAM);
+            tamJanela = Math.Max(260, (int)(raio * 7.5f) + 20);
+            Size = new Size(tamJanela, tamJanela);
         }
 
         private void NovoRipple(Color c)
@@ -236,14 +236,14 @@ namespace GALLEVIK
         {
             // Premultiplied ARGB matches what UpdateLayeredWindow expects when AlphaFormat is
             // AC_SRC_ALPHA.
-            using (Bitmap bmp = new Bitmap(TAM, TAM, PixelFormat.Format32bppPArgb))
+            using (Bitmap bmp = new Bitmap(tamJanela, tamJanela, PixelFormat.Format32bppPArgb))
             {
                 using (Graphics g = Graphics.FromImage(bmp))
                 {
                     g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
                     g.Clear(Color.Transparent);
 
-                    float c = TAM / 2.0f;
+                    float c = tamJanela / 2.0f;
 
                     // Brilho suave atras (gradiente radial)
                     float rOut = raio * 1.35f;
@@ -293,8 +293,8 @@ namespace GALLEVIK
                         if (t > 1) t = 1;
                         float te = 1 - (1 - t) * (1 - t); // ease out
                         // The ripple grows from raio*0.6 to 8 px inside the window edge. With raio
-                        // 34 and TAM 275 that is 20.4 to 129.5, and about 102 at t = 0.5.
-                        float rr = raio * 0.6f + (TAM / 2f - 8f - raio * 0.6f) * te;
+                        // 34 and tamJanela 275 that is 20.4 to 129.5, and about 102 at t = 0.5.
+                        float rr = raio * 0.6f + (tamJanela / 2f - 8f - raio * 0.6f) * te;
                         int alpha = (int)(230 * (1 - t));
                         float esp = Math.Max(1f, raio / 34f);
                         // The width goes from 6.5 down to 1.5 times esp. esp scales with raio
@@ -331,8 +331,8 @@ namespace GALLEVIK
                 bf.SourceConstantAlpha = 255;
                 bf.AlphaFormat = 1;    // AC_SRC_ALPHA
                 // ULW_ALPHA (2) blends with the bitmap's per-pixel alpha, and crKey is unused.
-                // Passing the size as well as the position makes a new TAM from AjustarJanela take
-                // effect on the next draw.
+                // Passing the size as well as the position makes a new tamJanela from AjustarJanela
+                // take effect on the next draw.
                 UpdateLayeredWindow(Handle, hdcTela, ref destino, ref sz, mem, ref origem, 0, ref bf, 2); // ULW_ALPHA
                 SetWindowPos(Handle, HWND_TOPMOST, x, y, 0, 0, SWP_NOSIZE | SWP_NOACTIVATE | SWP_SHOWWINDOW);
             }
