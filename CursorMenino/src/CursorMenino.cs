@@ -85,7 +85,7 @@ namespace GALLEVIK
         {
             base.OnHandleCreated(e);
             // Ctrl+Alt+M liga/desliga.
-            RegisterHotKey(this.Handle, 1, MOD_NOREPEAT | MOD_CONTROL | MOD_ALT, (uint)'M');
+            RegisterHotKey(this.Handle, 1, MOD_NOREPEAT | MOD_CONTROL | MOD_ALT, 'M');
         }
 
         protected override void WndProc(ref Message m)
